@@ -186,6 +186,11 @@ public sealed class UpdaterForm : Form
         try
         {
             String text = ((AppVersion)e.UserState).ToString();
+            String installDirectory = Path.Combine(baseDirectory, StringDecoder.GetString(1424437198));
+            if (Directory.Exists(installDirectory))
+            {
+                Directory.Delete(installDirectory, true);
+            }
             ZipFile.ExtractToDirectory(archiveFile, baseDirectory);
             File.Delete(archiveFile);
             File.WriteAllText(versionFile, text);
@@ -235,7 +240,7 @@ public sealed class UpdaterForm : Form
             StringDecoder.GetString(1424437198),
             StringDecoder.GetString(1424436678)
         );
-        if (Directory.Exists(currentDirectory))
+        if (Directory.Exists(text))
         {
             try
             {

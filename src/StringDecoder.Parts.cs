@@ -1,0 +1,127 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+internal static partial class StringDecoder
+{
+    [Flags]
+    private enum DecodeFlags
+    {
+        ReflectionCaller = 8,
+        KnownCaller = 16,
+        UnknownCaller = 32
+    }
+
+    private static class TimeSource
+    {
+        internal static Int64 GetTimestamp()
+        {
+            return Stopwatch.GetTimestamp();
+        }
+    }
+
+    private interface ReadableEnumerator
+    {
+        Boolean MoveNext();
+    }
+
+    private interface ManagedEnumerator<T> : ReadableEnumerator
+    {
+        T GetCurrent();
+
+        void Dispose();
+    }
+
+    private interface EnumerableSource<T>
+    {
+        ManagedEnumerator<T> GetEnumerator();
+    }
+
+    private static class Sequences
+    {
+        // The bytes of Seed, lowest first; a new sequence (state -2) enumerates itself once.
+        internal sealed class SeedSequence : EnumerableSource<Int32>, ManagedEnumerator<Int32>
+        {
+            private Int32 state;
+            private Int32 current;
+
+            internal SeedSequence(Int32 state)
+            {
+                this.state = state;
+            }
+
+            internal Int32 Seed { get; set; }
+
+            public ManagedEnumerator<Int32> GetEnumerator()
+            {
+                SeedSequence sequence = state == -2 ? this : new SeedSequence(-2) { Seed = Seed };
+                sequence.state = 0;
+                return sequence;
+            }
+
+            public Boolean MoveNext()
+            {
+                if (state < 0 || state == 4)
+                {
+                    return false;
+                }
+                current = Seed >> (state++ << 3) & 255;
+                return true;
+            }
+
+            public Int32 GetCurrent()
+            {
+                return current;
+            }
+
+            public void Dispose()
+            {
+                state = -1;
+            }
+        }
+    }
+
+    private sealed partial class EncodedStreamReader
+    {
+        public Int16 ReadInt16()
+        {
+            Read(buffer, 2);
+            return (Int16)(buffer[0] | buffer[1] << 8);
+        }
+
+        public Int32 ReadInt32()
+        {
+            Read(buffer, 4);
+            return buffer[0] | buffer[1] << 8 | buffer[2] << 16 | buffer[3] << 24;
+        }
+
+        public Byte[] ReadBytes(Int32 count)
+        {
+            Byte[] bytes = new Byte[count];
+            Read(bytes, count);
+            return bytes;
+        }
+
+        public Stream GetStream()
+        {
+            return stream;
+        }
+
+        public void Close()
+        {
+            stream.Close();
+        }
+
+        private void Read(Byte[] target, Int32 count)
+        {
+            for (Int32 done = 0, read; done < count; done += read)
+            {
+                read = stream.Read(target, done, count - done);
+                if (read == 0)
+                {
+                    throw new EndOfStreamException();
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,7 @@
+internal enum UpdateState
+{
+    Ready,
+    Failed,
+    Installing,
+    Updating
+}
