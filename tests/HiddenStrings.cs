@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Reflection;
-using System.Threading;
-using System.Windows.Forms;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -23,16 +21,5 @@ internal static class HiddenStrings
         {
             Set(id, id.ToString());
         }
-    }
-
-    internal static void Pump(Func<Boolean> done)
-    {
-        DateTime end = DateTime.UtcNow.AddSeconds(30);
-        while (!done() && DateTime.UtcNow < end)
-        {
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
-        Assert.True(done(), "timed out");
     }
 }

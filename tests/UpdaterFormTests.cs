@@ -2,8 +2,10 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
+using Timer = System.Windows.Forms.Timer;
 
 public class UpdaterFormTests : IDisposable
 {
@@ -71,7 +73,7 @@ public class UpdaterFormTests : IDisposable
     public void CheckInstallsAfreshWithoutAVersionFile()
     {
         Click(CheckButton);
-        HiddenStrings.Pump(() => form.GetState() != UpdateState.Installing);
+        Pump(() => form.GetState() != UpdateState.Installing);
 
         Assert.Equal(UpdateState.Ready, form.GetState());
         Assert.Equal("2.0.0", File.ReadAllText(versionFile));
@@ -97,11 +99,11 @@ public class UpdaterFormTests : IDisposable
     public void CheckInstallsAnotherVersionOverTheExistingInstall()
     {
         File.WriteAllText(versionFile, "1.0.0");
-        ZipFileExtract(UpdateServer.MakeArchive("old"));
+        ExtractArchive(UpdateServer.MakeArchive("old"));
 
         Click(CheckButton);
         Assert.Equal(UpdateState.Updating, form.GetState());
-        HiddenStrings.Pump(() => form.GetState() != UpdateState.Updating);
+        Pump(() => form.GetState() != UpdateState.Updating);
 
         Assert.Equal(UpdateState.Ready, form.GetState());
         Assert.Equal("2.0.0", File.ReadAllText(versionFile));
@@ -139,7 +141,7 @@ public class UpdaterFormTests : IDisposable
         File.WriteAllText(Path.Combine(installFolder, "stale.txt"), "stale");
 
         Click(ReinstallButton);
-        HiddenStrings.Pump(() => form.GetState() != UpdateState.Installing);
+        Pump(() => form.GetState() != UpdateState.Installing);
 
         Assert.Equal(UpdateState.Ready, form.GetState());
         Assert.Equal(1, server.ArchiveRequests);
@@ -151,7 +153,7 @@ public class UpdaterFormTests : IDisposable
     [Fact]
     public void LaunchStopsTheProgramAndStartsItInTheInstallFolder()
     {
-        ZipFileExtract(UpdateServer.MakeArchive("new"));
+        ExtractArchive(UpdateServer.MakeArchive("new"));
         MakeExecutable(Path.Combine(installFolder, "program"));
         Process running = StartNamedProcess();
         form.SetState(UpdateState.Ready);
@@ -160,7 +162,7 @@ public class UpdaterFormTests : IDisposable
 
         Assert.True(running.WaitForExit(5000));
         String launched = Path.Combine(installFolder, "launched.txt");
-        HiddenStrings.Pump(() => File.Exists(launched) && File.ReadAllText(launched).Length > 0);
+        Pump(() => File.Exists(launched) && File.ReadAllText(launched).Length > 0);
         Assert.Equal(installFolder, File.ReadAllText(launched).Trim());
     }
 
@@ -217,7 +219,7 @@ public class UpdaterFormTests : IDisposable
     {
         String opened = Path.Combine(folder, "opened.txt");
         Click(buttonName);
-        HiddenStrings.Pump(() => File.Exists(opened) && File.ReadAllLines(opened).Length == 2);
+        Pump(() => File.Exists(opened) && File.ReadAllLines(opened).Length == 2);
         String[] lines = File.ReadAllLines(opened);
         File.Delete(opened);
         Assert.Equal("1", lines[0]);
@@ -229,7 +231,7 @@ public class UpdaterFormTests : IDisposable
     {
         message = null;
         action();
-        HiddenStrings.Pump(() => message != null);
+        Pump(() => message != null);
         return message;
     }
 
@@ -247,12 +249,23 @@ public class UpdaterFormTests : IDisposable
         }
     }
 
-    private void ZipFileExtract(Byte[] archive)
+    private void ExtractArchive(Byte[] archive)
     {
         String path = Path.Combine(folder, "setup.zip");
         File.WriteAllBytes(path, archive);
         System.IO.Compression.ZipFile.ExtractToDirectory(path, folder);
         File.Delete(path);
+    }
+
+    private static void Pump(Func<Boolean> done)
+    {
+        DateTime end = DateTime.UtcNow.AddSeconds(30);
+        while (!done() && DateTime.UtcNow < end)
+        {
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+        Assert.True(done(), "timed out");
     }
 
     // A copy of sleep under a name of this test's own, which no other process has.
@@ -262,7 +275,7 @@ public class UpdaterFormTests : IDisposable
         File.Copy("/bin/sleep", path);
         MakeExecutable(path);
         Process process = Process.Start(new ProcessStartInfo(path, "60") { UseShellExecute = false });
-        HiddenStrings.Pump(() => UpdaterForm.IsProcessRunning(processName));
+        Pump(() => UpdaterForm.IsProcessRunning(processName));
         return process;
     }
 
