@@ -39,7 +39,7 @@ internal static partial class StringDecoder
 
     private static class Sequences
     {
-        // The bytes of Seed, lowest first; a new sequence (state -2) enumerates itself once.
+        // The bytes of Seed, lowest first; the decoder enumerates each new sequence once.
         internal sealed class SeedSequence : EnumerableSource<Int32>, ManagedEnumerator<Int32>
         {
             private Int32 state;
@@ -54,9 +54,8 @@ internal static partial class StringDecoder
 
             public ManagedEnumerator<Int32> GetEnumerator()
             {
-                SeedSequence sequence = state == -2 ? this : new SeedSequence(-2) { Seed = Seed };
-                sequence.state = 0;
-                return sequence;
+                state = 0;
+                return this;
             }
 
             public Boolean MoveNext()
