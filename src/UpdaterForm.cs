@@ -117,6 +117,7 @@ public sealed class UpdaterForm : Form
                         StringDecoder.GetString(1424436760)
                     )
                 );
+                client.Dispose();
                 if (
                     remoteVersion.
                         IsDifferentFrom(localVersion)
@@ -183,6 +184,7 @@ public sealed class UpdaterForm : Form
 
     private void OnDownloadCompleted(Object sender, AsyncCompletedEventArgs e)
     {
+        ((WebClient)sender).Dispose();
         try
         {
             String text = ((AppVersion)e.UserState).ToString();
