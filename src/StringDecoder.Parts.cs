@@ -1,5 +1,6 @@
 using System;
-using System.Diagnostics;
+using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 
 internal static partial class StringDecoder
@@ -12,35 +13,10 @@ internal static partial class StringDecoder
         UnknownCaller = 32
     }
 
-    private static class TimeSource
-    {
-        internal static Int64 GetTimestamp()
-        {
-            return Stopwatch.GetTimestamp();
-        }
-    }
-
-    private interface ReadableEnumerator
-    {
-        Boolean MoveNext();
-    }
-
-    private interface ManagedEnumerator<T> : ReadableEnumerator
-    {
-        T GetCurrent();
-
-        void Dispose();
-    }
-
-    private interface EnumerableSource<T>
-    {
-        ManagedEnumerator<T> GetEnumerator();
-    }
-
     private static class Sequences
     {
         // The bytes of Seed, lowest first; the decoder enumerates each new sequence once.
-        internal sealed class SeedSequence : EnumerableSource<Int32>, ManagedEnumerator<Int32>
+        internal sealed class SeedSequence : IEnumerable<Int32>, IEnumerator<Int32>
         {
             private Int32 state;
             private Int32 current;
@@ -52,10 +28,15 @@ internal static partial class StringDecoder
 
             internal Int32 Seed { get; set; }
 
-            public ManagedEnumerator<Int32> GetEnumerator()
+            public IEnumerator<Int32> GetEnumerator()
             {
                 state = 0;
                 return this;
+            }
+
+            IEnumerator IEnumerable.GetEnumerator()
+            {
+                return GetEnumerator();
             }
 
             public Boolean MoveNext()
@@ -68,9 +49,19 @@ internal static partial class StringDecoder
                 return true;
             }
 
-            public Int32 GetCurrent()
+            public Int32 Current
             {
-                return current;
+                get { return current; }
+            }
+
+            Object IEnumerator.Current
+            {
+                get { return current; }
+            }
+
+            void IEnumerator.Reset()
+            {
+                throw new NotSupportedException();
             }
 
             public void Dispose()

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
@@ -180,17 +181,16 @@ internal static partial class StringDecoder
                     seedValue = entropy;
                     seedValue ^= -552915732 - keyA - keyB;
                     entropy = 0;
-                    Int64 timestamp = TimeSource.GetTimestamp();
-                    seedValue ^= (Int32)(UInt32)timestamp;
+                    seedValue ^= (Int32)Stopwatch.GetTimestamp();
                     seedValue ^= -37735264 + keyA ^ keyB;
                     Int32 accumulator = 0;
                     Int32 mix = seedValue;
-                    ManagedEnumerator<Int32> enumerator = ((EnumerableSource<Int32>)new Sequences.SeedSequence(431698232 - keyA | keyB) { Seed = mix }).GetEnumerator();
+                    IEnumerator<Int32> enumerator = new Sequences.SeedSequence(431698232 - keyA | keyB) { Seed = mix }.GetEnumerator();
                     try
                     {
-                        while (((ReadableEnumerator)enumerator).MoveNext())
+                        while (enumerator.MoveNext())
                         {
-                            Int32 value = enumerator.GetCurrent();
+                            Int32 value = enumerator.Current;
                             mix ^= accumulator - value << 2;
                             accumulator += mix >> 3;
                         }
