@@ -10,7 +10,6 @@ using System.Windows.Forms;
 
 public sealed class UpdaterForm : Form
 {
-    // Fields
     private String baseDirectory;
     private String versionFile;
     private String archiveFile;
@@ -29,7 +28,6 @@ public sealed class UpdaterForm : Form
     private Button openSubfolderButton;
     private ProgressBar downloadProgressBar;
 
-    // Methods
     public UpdaterForm()
     {
         InitializeComponent();
@@ -104,24 +102,14 @@ public sealed class UpdaterForm : Form
     {
         if (File.Exists(versionFile))
         {
-            AppVersion localVersion = new AppVersion(
-                    File.ReadAllText(versionFile)
-            );
+            AppVersion localVersion = new AppVersion(File.ReadAllText(versionFile));
             versionLabel.Text = localVersion.ToString();
             try
             {
-                WebClient client =
-                    new WebClient();
-                AppVersion remoteVersion = new AppVersion(
-                    client.DownloadString(
-                        StringDecoder.GetString(1424436760)
-                    )
-                );
+                WebClient client = new WebClient();
+                AppVersion remoteVersion = new AppVersion(client.DownloadString(StringDecoder.GetString(1424436760)));
                 client.Dispose();
-                if (
-                    remoteVersion.
-                        IsDifferentFrom(localVersion)
-                )
+                if (remoteVersion.IsDifferentFrom(localVersion))
                 {
                     DownloadUpdate(true, remoteVersion);
                 }
@@ -151,11 +139,8 @@ public sealed class UpdaterForm : Form
     {
         try
         {
-            WebClient client
-                = new WebClient();
-            client.DownloadProgressChanged
-                +=
-                new DownloadProgressChangedEventHandler(OnDownloadProgressChanged);
+            WebClient client = new WebClient();
+            client.DownloadProgressChanged += new DownloadProgressChangedEventHandler(OnDownloadProgressChanged);
             if (isUpdate)
             {
                 SetState(UpdateState.Updating);
@@ -167,8 +152,7 @@ public sealed class UpdaterForm : Form
                     client.DownloadString(StringDecoder.GetString(1424436760))
                 );
             }
-            client.
-                DownloadFileCompleted += new AsyncCompletedEventHandler(OnDownloadCompleted);
+            client.DownloadFileCompleted += new AsyncCompletedEventHandler(OnDownloadCompleted);
             client.DownloadFileAsync(
                 new Uri(StringDecoder.GetString(1424436909)),
                 archiveFile,
