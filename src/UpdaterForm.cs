@@ -171,7 +171,7 @@ public sealed class UpdaterForm : Form
         ((WebClient)sender).Dispose();
         try
         {
-            String text = ((AppVersion)e.UserState).ToString();
+            String versionText = ((AppVersion)e.UserState).ToString();
             String installDirectory = Path.Combine(baseDirectory, StringDecoder.GetString(1424437198));
             if (Directory.Exists(installDirectory))
             {
@@ -179,8 +179,8 @@ public sealed class UpdaterForm : Form
             }
             ZipFile.ExtractToDirectory(archiveFile, baseDirectory);
             File.Delete(archiveFile);
-            File.WriteAllText(versionFile, text);
-            versionLabel.Text = text;
+            File.WriteAllText(versionFile, versionText);
+            versionLabel.Text = versionText;
             SetState(UpdateState.Ready);
         }
         catch (Exception ex)
@@ -193,8 +193,8 @@ public sealed class UpdaterForm : Form
     private static void OpenInstallFolder()
     {
         String currentDirectory = Directory.GetCurrentDirectory();
-        String text = Path.Combine(currentDirectory, StringDecoder.GetString(1424437198));
-        if (Directory.Exists(text))
+        String installDirectory = Path.Combine(currentDirectory, StringDecoder.GetString(1424437198));
+        if (Directory.Exists(installDirectory))
         {
             try
             {
@@ -202,7 +202,7 @@ public sealed class UpdaterForm : Form
                     new ProcessStartInfo
                     {
                         FileName = StringDecoder.GetString(1424436551),
-                        Arguments = "\"" + text + "\"",
+                        Arguments = "\"" + installDirectory + "\"",
                         UseShellExecute = true
                     }
                 );
@@ -221,12 +221,12 @@ public sealed class UpdaterForm : Form
     private static void OpenInstallSubfolder()
     {
         String currentDirectory = Directory.GetCurrentDirectory();
-        String text = Path.Combine(
+        String subfolder = Path.Combine(
             currentDirectory,
             StringDecoder.GetString(1424437198),
             StringDecoder.GetString(1424436678)
         );
-        if (Directory.Exists(text))
+        if (Directory.Exists(subfolder))
         {
             try
             {
@@ -234,7 +234,7 @@ public sealed class UpdaterForm : Form
                     new ProcessStartInfo
                     {
                         FileName = StringDecoder.GetString(1424436551),
-                        Arguments = "\"" + text + "\"",
+                        Arguments = "\"" + subfolder + "\"",
                         UseShellExecute = true
                     }
                 );
